@@ -106,3 +106,13 @@ public interface _CustomTaskPane
     [DispId(9)]
     void Delete();
 }
+
+/// <summary>
+/// The coclass interface that CreateCTP returns. It adds nothing to _CustomTaskPane and shares its
+/// Guid.
+/// </summary>
+[ComImport]
+[Guid("000C033B-0000-0000-C000-000000000046")]
+public interface CustomTaskPane : _CustomTaskPane
+{
+}

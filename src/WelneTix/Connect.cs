@@ -163,7 +163,7 @@ ProgId("WelneTix.Connect")]
         {
             try
             {
-                AlvavikLogger.Write(Level.DebugToLog, "On");
+                AlvavikLogger.Write(Level.DebugToLog, "OnBeginShutdown");
 
                 if (!AllowConnectionToRestOfAlvavik())
                     return;

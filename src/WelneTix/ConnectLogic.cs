@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Windows.Forms;
@@ -78,6 +80,103 @@ namespace WelneTix
         // END marketplace
 
         private List<IDTExtensibility2> m_targets = new List<IDTExtensibility2>();
+
+        /// <summary>
+        /// Loads the add-in assemblies listed under RunOnce, then under Run, and connects every
+        /// add-in class in them. RunOnce is deleted once read, so its entries load only once. An
+        /// assembly that is not signed with the Alvavik key is skipped.
+        /// </summary>
+        internal void Startup(object application)
+        {
+            CleanResiliencyItems();
+
+            List<string> paths = new List<string>(GetRunOncePaths().Values);
+            DeleteRunOnceKey();
+            paths.AddRange(GetRunPaths().Values);
+
+            foreach (string path in paths)
+            {
+                try
+                {
+                    Assembly assembly = Assembly.LoadFrom(path);
+                    byte[] publicKey = assembly.GetName().GetPublicKey() ?? new byte[0];
+                    if (!publicKey.SequenceEqual(k_alvavikPublicKey))
+                    {
+                        AlvavikLogger.Write(Level.DebugToLog, "Skipping " + path + ": it is not signed with the Alvavik key.");
+                        continue;
+                    }
+
+                    foreach (Type type in assembly.GetExportedTypes())
+                    {
+                        if (type.IsClass && !type.IsAbstract && typeof(IDTExtensibility2).IsAssignableFrom(type))
+                        {
+                            ConnectTarget(type, application);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    AlvavikLogger.WriteException(Level.Exception, "Loading " + path + " failed", ex);
+                }
+            }
+
+            m_OnConnectionsCompleted = true;
+            TryToHandleCTPFactoryAvailable();
+        }
+
+        /// <summary>
+        /// The add-in fills the 19 slots of custom with its callbacks, in the order that
+        /// ProcessOutlookCallbackHandlerDelegates reads them.
+        /// </summary>
+        void ConnectTarget(Type type, object application)
+        {
+            try
+            {
+                IDTExtensibility2 target = (IDTExtensibility2)Activator.CreateInstance(type);
+                Array custom = new object[19];
+                target.OnConnection(application, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+                ProcessOutlookCallbackHandlerDelegates(custom);
+                m_targets.Add(target);
+            }
+            catch (Exception ex)
+            {
+                AlvavikLogger.WriteException(Level.Exception, "Connecting " + type.FullName + " failed", ex);
+            }
+        }
+
+        /// <summary>
+        /// Calls the member on every connected add-in. OnDisconnection is passed as host shutdown,
+        /// because Connect has run OnBeginShutdown already.
+        /// </summary>
+        internal void InvokeExtensibilityMember(ExtensibilityInvokeTarget target)
+        {
+            foreach (IDTExtensibility2 addIn in m_targets)
+            {
+                try
+                {
+                    Array custom = new object[0];
+                    switch (target)
+                    {
+                        case ExtensibilityInvokeTarget.OnDisconnection:
+                            addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+                            break;
+                        case ExtensibilityInvokeTarget.OnBeginShutdown:
+                            addIn.OnBeginShutdown(ref custom);
+                            break;
+                        case ExtensibilityInvokeTarget.OnAddInsUpdate:
+                            addIn.OnAddInsUpdate(ref custom);
+                            break;
+                        case ExtensibilityInvokeTarget.OnStartupComplete:
+                            addIn.OnStartupComplete(ref custom);
+                            break;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    AlvavikLogger.WriteException(Level.Exception, target + " failed for " + addIn.GetType().FullName, ex);
+                }
+            }
+        }
 
         // BEGIN marketplace
 
@@ -336,7 +435,7 @@ namespace WelneTix
                 // occurs.
                 //
                 // Call to OutlookAddin.cs::CTPFactoryAvailable();
-                this.m_CtpFactoryAvailableDelegate(this.m_CTPFactoryInst);
+                this.m_CtpFactoryAvailableDelegate?.Invoke(this.m_CTPFactoryInst);
             }
         }
         // BEGIN marketplace

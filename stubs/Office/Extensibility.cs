@@ -1,0 +1,29 @@
+// Stand-in for Microsoft's Extensibility interop assembly, which no registry serves here: the
+// add-in interface that Office hosts call, and its two enums with the members this project uses.
+namespace Extensibility;
+using System;
+
+public enum ext_ConnectMode
+{
+    ext_cm_AfterStartup = 0,
+    ext_cm_Startup = 1,
+}
+
+public enum ext_DisconnectMode
+{
+    ext_dm_HostShutdown = 0,
+    ext_dm_UserClosed = 1,
+}
+
+public interface IDTExtensibility2
+{
+    void OnConnection(object Application, ext_ConnectMode ConnectMode, object AddInInst, ref Array custom);
+
+    void OnDisconnection(ext_DisconnectMode RemoveMode, ref Array custom);
+
+    void OnAddInsUpdate(ref Array custom);
+
+    void OnStartupComplete(ref Array custom);
+
+    void OnBeginShutdown(ref Array custom);
+}
