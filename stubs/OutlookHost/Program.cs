@@ -56,10 +56,11 @@ internal static class Program
     private static void Show(Connect connect, XElement control)
     {
         Console.WriteLine(control.Name.LocalName + " " + control.Attribute("id").Value);
+        int itemCount = (int?)Call(connect, control, "getItemCount") ?? 0;
         foreach (XAttribute attribute in control.Attributes().Where(a => a.Name.LocalName.StartsWith("get")))
         {
             bool perItem = attribute.Name.LocalName.StartsWith("getItem") && attribute.Name.LocalName != "getItemCount";
-            int count = perItem ? (int)Call(connect, control, "getItemCount") : 1;
+            int count = perItem ? itemCount : 1;
             for (int index = 0; index < count; index++)
             {
                 object answer = perItem ? Call(connect, control, attribute.Name.LocalName, index) : Call(connect, control, attribute.Name.LocalName);
