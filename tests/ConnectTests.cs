@@ -1,6 +1,7 @@
 namespace Tests;
 using System;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Extensibility;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Win32;
@@ -216,5 +217,20 @@ public class ConnectTests : IDisposable
         Connected();
 
         Assert.Single(OutlookAddin.Record);
+    }
+
+    /// <summary>
+    /// The runtime gets the marshaler from GetInstance, as for OnConnection2's Application, and
+    /// cleans up the native pointer after each call, also when the Application was null.
+    /// </summary>
+    [Fact]
+    public void TheApplicationMarshalerPassesANullApplicationAndCleansUpAfterIt()
+    {
+        ICustomMarshaler marshaler = (ICustomMarshaler)typeof(Connect).Assembly.GetType("WelneTix.CustomApplicationMarshaler").GetMethod("GetInstance", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null });
+
+        IntPtr native = marshaler.MarshalManagedToNative(null);
+        marshaler.CleanUpNativeData(native);
+
+        Assert.Null(marshaler.MarshalNativeToManaged(native));
     }
 }

@@ -118,21 +118,24 @@ namespace SelleTra
 
 
         /// <summary>
-        /// Not locked; XmidString can be read concurrently with ResetXmidCache. Format is 32
-        /// uppercase hex digits with no hyphens.
+        /// Locked like Xmid, so a ResetXmidCache cannot fall between reading Xmid and storing its
+        /// string. Format is 32 uppercase hex digits with no hyphens.
         /// </summary>
         public static string XmidString
         {
             get
             {
-                if (null != s_xmidString)
+                lock (s_syncRoot)
                 {
+                    if (null != s_xmidString)
+                    {
+                        return s_xmidString;
+                    }
+
+                    s_xmidString = Xmid.ToString("N").ToUpperInvariant();
+
                     return s_xmidString;
                 }
-
-                s_xmidString = Xmid.ToString("N").ToUpperInvariant();
-
-                return s_xmidString;
             }
         }
 

@@ -53,11 +53,15 @@ internal class CustomApplicationMarshaler : ICustomMarshaler
     }
 
     /// <summary>
-    /// This releases the reference that GetIUnknownForObject added in MarshalManagedToNative.
+    /// This releases the reference that GetIUnknownForObject added in MarshalManagedToNative. A
+    /// null object was marshaled as a zero pointer, which holds no reference.
     /// </summary>
     public void CleanUpNativeData(IntPtr pNativeData)
     {
-        Marshal.Release(pNativeData);
+        if (pNativeData != IntPtr.Zero)
+        {
+            Marshal.Release(pNativeData);
+        }
     }
 
     public int GetNativeDataSize()
