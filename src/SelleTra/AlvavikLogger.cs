@@ -77,8 +77,8 @@ namespace SelleTra
         /// </summary>
         private static void WriteRawStringToLogFile(string dataToWrite)
         {
-            string tologlLine = dataToWrite + Environment.NewLine;
-            Byte[] dataToLog = s_diskStringEncoding.GetBytes(tologlLine);
+            string logLine = dataToWrite + Environment.NewLine;
+            Byte[] dataToLog = s_diskStringEncoding.GetBytes(logLine);
             string settingsDir = GetSettingsDirPath();
             const int MaxBytesInAlvavikLogFile = 500000;
             string logFileName = Path.Combine(settingsDir, "Alvavik.log");
@@ -177,25 +177,25 @@ namespace SelleTra
 
         private static string DescribeException(string descriptionHint, Exception e, Level level)
         {
-            var xmlTabeInfo = new Dictionary<string, string>();
+            var exceptionInfo = new Dictionary<string, string>();
 
-            xmlTabeInfo.Add("DescriptionHint", descriptionHint);
-            xmlTabeInfo.Add("Level", Enum.GetName(typeof(Level), level));
-            xmlTabeInfo.Add("Message", e.Message);
-            xmlTabeInfo.Add("Type", e.GetType().Name);
-            xmlTabeInfo.Add("StackTrace", e.StackTrace);
+            exceptionInfo.Add("DescriptionHint", descriptionHint);
+            exceptionInfo.Add("Level", Enum.GetName(typeof(Level), level));
+            exceptionInfo.Add("Message", e.Message);
+            exceptionInfo.Add("Type", e.GetType().Name);
+            exceptionInfo.Add("StackTrace", e.StackTrace);
             if (e.InnerException != null)
             {
-                xmlTabeInfo.Add("InnerMessage", e.InnerException.Message);
-                xmlTabeInfo.Add("InnerStackTrace", e.InnerException.StackTrace);
+                exceptionInfo.Add("InnerMessage", e.InnerException.Message);
+                exceptionInfo.Add("InnerStackTrace", e.InnerException.StackTrace);
                 if (e.InnerException.InnerException != null)
                 {
-                    xmlTabeInfo.Add("InnerInnerMessage", e.InnerException.InnerException.Message);
-                    xmlTabeInfo.Add("InnerInnerStackTrace", e.InnerException.InnerException.StackTrace);
+                    exceptionInfo.Add("InnerInnerMessage", e.InnerException.InnerException.Message);
+                    exceptionInfo.Add("InnerInnerStackTrace", e.InnerException.InnerException.StackTrace);
                 }
             }
 
-            return SerializeDictionary(xmlTabeInfo);
+            return SerializeDictionary(exceptionInfo);
          }
 
 
@@ -215,8 +215,6 @@ namespace SelleTra
             XmlDocument doc = new XmlDocument();
             XmlElement exceptionNode = doc.CreateElement("Exception");
             int currentLength = 0;
-            const int maxXmlKeyValueLength = k_maxXmlKeyValueLength;
-            const int maxXmlTotalLength = k_maxXmlTotalLength;
 
             foreach (KeyValuePair<string, string> kvp in dictIn)
             {
@@ -227,15 +225,15 @@ namespace SelleTra
                 currentLength += kvp.Key.Length + valueLength;
 
                 // if either is too long, ignore the key value pair.  
-                if (kvp.Key.Length > maxXmlKeyValueLength)
+                if (kvp.Key.Length > k_maxXmlKeyValueLength)
                     continue;
 
-                if (valueLength > maxXmlKeyValueLength)
+                if (valueLength > k_maxXmlKeyValueLength)
                     continue;
 
                 // Break rather than continue: once the total passes the limit, no later pair is
                 // written even if it is small.
-                if (currentLength > maxXmlTotalLength)
+                if (currentLength > k_maxXmlTotalLength)
                     break;
 
                 XmlElement item = doc.CreateElement(kvp.Key);
@@ -252,10 +250,10 @@ namespace SelleTra
             xmlWriterSettings.ConformanceLevel = ConformanceLevel.Fragment;
             xmlWriterSettings.OmitXmlDeclaration = true;
             StringBuilder sb = new StringBuilder();
-            XmlWriter engine = XmlWriter.Create(sb, xmlWriterSettings);
+            XmlWriter xmlWriter = XmlWriter.Create(sb, xmlWriterSettings);
             if (doc.DocumentElement != null)
-                doc.DocumentElement.WriteTo(engine);
-            engine.Flush();
+                doc.DocumentElement.WriteTo(xmlWriter);
+            xmlWriter.Flush();
             return sb.ToString();
         }
 
@@ -266,26 +264,24 @@ namespace SelleTra
            AssemblyName asmName =  Assembly.GetExecutingAssembly().GetName();
            string assemblyName = asmName.Name;
            Version asmVersion = asmName.Version;
-           string result = "[" + timeNow + "] " + assemblyName + "-" + asmVersion + ": " + line;
-
-           return result;
+           return "[" + timeNow + "] " + assemblyName + "-" + asmVersion + ": " + line;
         }
 
-        static bool? m_printDebug = null;
+        static bool? s_printDebug = null;
             
 
-        const int m_kMaxCharsPerDebugLine = 200;
+        const int k_maxCharsPerDebugLine = 200;
         // this setting helps dbgview not get confused by output exceeding 1024 chars per line
         internal static void OutputDebugStringIfAppropriate(string nonLabeledMessage)
         {
             // The registry is read only once per process; later changes to ConnectorOutputDebug
             // take effect only after a restart.
-            if (m_printDebug == null)
-                m_printDebug = GetRegSetting("ConnectorOutputDebug") != null;
+            if (s_printDebug == null)
+                s_printDebug = GetRegSetting("ConnectorOutputDebug") != null;
 
             string message = LabelVersionAndTime(nonLabeledMessage);
 
-            if (!m_printDebug.Value)
+            if (!s_printDebug.Value)
                 return;
 
 
@@ -293,7 +289,7 @@ namespace SelleTra
             // sent as 200, 200 and 50 characters.
             for (int i = 0; i < message.Length; )
             {
-                int len = Math.Min(m_kMaxCharsPerDebugLine, message.Length - i);
+                int len = Math.Min(k_maxCharsPerDebugLine, message.Length - i);
 
                 String submessage = message.Substring(i, len);
 
