@@ -49,7 +49,7 @@ ProgId("WelneTix.Connect")]
                     // "false" for the same key cannot undo it.
                     if (keyvalue.Key.ToLower() == Connect.k_outOfProcess)
                     {
-                        m_outOfProcess = keyvalue.Value.ToString().ToLower() != "false";
+                        m_outOfProcess = keyvalue.Value.ToLower() != "false";
                         if (m_outOfProcess)
                         {
                             break;

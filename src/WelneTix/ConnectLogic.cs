@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Windows.Forms;
 using Extensibility;
 using Microsoft.Win32;
 using MsoCustomTaskPaneInterop;
@@ -457,77 +454,77 @@ namespace WelneTix
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getCustomUIDelegate = (Delegate)getDelegate;
+                this.m_getCustomUIDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_onLoadDelegate = (Delegate)getDelegate;
+                this.m_onLoadDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getTextFromControlDelegate = (Delegate)getDelegate;
+                this.m_getTextFromControlDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getSizeFromControlDelegate = (Delegate)getDelegate;
+                this.m_getSizeFromControlDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getLabelFromControlDelegate = (Delegate)getDelegate;
+                this.m_getLabelFromControlDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getContentFromControlDelegate = (Delegate)getDelegate;
+                this.m_getContentFromControlDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getImageFromControlDelegate = (Delegate)getDelegate;
+                this.m_getImageFromControlDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getItemCountFromControlDelegate = (Delegate)getDelegate;
+                this.m_getItemCountFromControlDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getItemLabelFromControlDelegate = (Delegate)getDelegate;
+                this.m_getItemLabelFromControlDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getItemImageFromControlDelegate = (Delegate)getDelegate;
+                this.m_getItemImageFromControlDelegate = getDelegate;
 
             // Slot 11 is the action handler and slot 12 is the change handler. This is the reverse
             // of how the forwarding methods above are ordered.
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_onControlActionDelegate = (Delegate)getDelegate;
+                this.m_onControlActionDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_onControlChangeDelegate = (Delegate)getDelegate;
+                this.m_onControlChangeDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getSelectedItemIndexFromControlDelegate = (Delegate)getDelegate;
+                this.m_getSelectedItemIndexFromControlDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getEnabledFromControlDelegate = (Delegate)getDelegate;
+                this.m_getEnabledFromControlDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getVisibleFromControlDelegate = (Delegate)getDelegate;
+                this.m_getVisibleFromControlDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getScreentipFromControlDelegate = (Delegate)getDelegate;
+                this.m_getScreentipFromControlDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getSupertipFromControlDelegate = (Delegate)getDelegate;
+                this.m_getSupertipFromControlDelegate = getDelegate;
 
             getDelegate = (Delegate)outlookCallbackHandlerDelegateArray.GetValue(index++);
             if (getDelegate != null)
-                this.m_getKeytipFromControlDelegate = (Delegate)getDelegate;
+                this.m_getKeytipFromControlDelegate = getDelegate;
         }
         // END marketplace
 
