@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Win32;
-using System.Security.Cryptography;
-using System.Runtime.InteropServices;
 using SelleTra;
-using GroupPolicy;
 
 namespace GroupPolicy
 {
@@ -142,7 +139,6 @@ namespace GroupPolicy
                         
                         else
                         {
-                            o.ToString();
                             if (subPolicies.ContainsKey(keyValue))
                             {
                                 subPolicies[keyValue] = o;
@@ -507,8 +503,7 @@ namespace GroupPolicy
                     }
                     // A value of a non-DWORD type, such as a string, makes this cast throw; it is
                     // logged and treated as absent.
-                    int? rr = (int?)rk.GetValue(regValueName, null);
-                    return rr;
+                    return (int?)rk.GetValue(regValueName, null);
                 }
             }
             catch (Exception e)
@@ -529,8 +524,7 @@ namespace GroupPolicy
                         return null;
 
                     }
-                    String rr = rk.GetValue(regValueName, null) as String;
-                    return rr;
+                    return rk.GetValue(regValueName, null) as String;
                 }
             }
             catch (Exception e)
